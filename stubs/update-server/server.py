@@ -10,7 +10,7 @@ BASE = "https://remote-support.example/Remote/Download/"
 
 def build_of(app_type):
     folder = os.path.join(ROOT, app_type)
-    if not app_type or "/" in app_type or app_type.startswith(".") or not os.path.isdir(folder):
+    if not app_type or not os.path.isdir(folder):
         return None
     names = sorted(os.listdir(folder))
     return os.path.join(folder, names[0]) if names else None
