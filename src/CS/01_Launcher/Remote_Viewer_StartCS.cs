@@ -5,6 +5,7 @@ using System.IO;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
@@ -55,7 +56,9 @@ namespace RemoteStart
                 foreach (string a in args)
                 {
                     if (sb.Length > 0) { sb.Append(' '); }
-                    sb.Append('"').Append(a.Replace("\"", "\\\"")).Append('"');
+                    // 따옴표 앞과 끝의 역슬래시는 두 배로 적어 닫는 따옴표를 가리지 않게 한다.
+                    string q = Regex.Replace(Regex.Replace(a, @"(\\*)""", "$1$1\\\""), @"(\\+)\z", "$1$1");
+                    sb.Append('"').Append(q).Append('"');
                 }
                 psi.Arguments = sb.ToString();
                 Process.Start(psi);
