@@ -8,7 +8,7 @@ root=$(cd "$(dirname "$0")/.." && pwd)
 tmp=$(mktemp -d)
 trap 'kill $server 2>/dev/null; rm -rf "$tmp"' EXIT
 
-for p in "$root/src/CS/01_Launcher/RemoteViewerStart.csproj" "$root/stubs/RemoteViewer/RemoteViewer.csproj"; do
+for p in "$root/src/RemoteStart/RemoteViewerStart.csproj" "$root/stubs/RemoteViewer/RemoteViewer.csproj"; do
   dotnet build -c Release -v q -nologo "$p" > "$tmp/build.log" || { cat "$tmp/build.log"; exit 1; }
 done
 
@@ -32,6 +32,6 @@ for i in $(seq 50); do
   sleep 0.1
 done
 
-launcher=("$root/src/CS/01_Launcher/bin/Release/net48/RemoteViewerStart.exe" "$@")
+launcher=("$root/src/RemoteStart/bin/Release/net48/RemoteViewerStart.exe" "$@")
 export MONO_IOMAP=all
 if [ -z "$DISPLAY" ]; then xvfb-run -a mono "${launcher[@]}"; else mono "${launcher[@]}"; fi

@@ -1,7 +1,7 @@
 #!/bin/bash
 # 빌드한 뒤 런처의 일을 사용자처럼 stubs/start.sh 로 확인한다. 마지막 줄: "N passed, N failed".
 cd "$(dirname "$0")/.." || exit 1
-for p in src/CS/01_Launcher/RemoteViewerStart.csproj stubs/RemoteViewer/RemoteViewer.csproj; do
+for p in src/RemoteStart/RemoteViewerStart.csproj stubs/RemoteViewer/RemoteViewer.csproj; do
   dotnet build -c Release -v q -nologo "$p" || exit 1
 done
 work=$(mktemp -d)
